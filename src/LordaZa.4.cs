@@ -4,17 +4,12 @@ using Hp.PrintScanDoctor.Enums;
 using Hp.PrintScanDoctor.Helpers;
 using Hp.PrintScanDoctor.Issues;
 using Hp.PrintScanDoctor.Issues.Utils;
-using Hp.PrintScanDoctor.Scheduler;
 using Hp.PrintScanDoctor.Shared.Constants;
-using Hp.PrintScanDoctor.Shared.Enums;
-using Hp.PrintScanDoctor.Shared.Telemetry;
 using Hp.PrintScanDoctor.Shared.Utils;
 using HP.Jarvis.Discovery;
 using HP.Jarvis.Discovery.Ble;
-using HpSmartLib;
 using Microsoft.Win32;
 using Newtonsoft.Json;
-using PrintScanDoctorWeb.Service.Requests;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -29,9 +24,6 @@ using System.Threading;
 using System.Timers;
 using Windows.ApplicationModel;
 using Windows.ApplicationModel.AppService;
-using Windows.Networking.Sockets;
-using Windows.Storage;
-using Windows.Storage.Streams;
 
 namespace IXVEVO.PrinterHealthMonitor
 {

@@ -6,14 +6,9 @@ using System.Xml.Linq;
 using System.Security.Principal;
 using Microsoft.Win32;
 using System.Management;
-using System.ServiceProcess;
 using Hp.PrintScanDoctor;
-using Hp.PrintScanDoctor.Util;
 using Hp.PrintScanDoctor.Shared.Utils;
-using Hp.PrintScanDoctor.Shared.Enums;
-using Hp.PrintScanDoctor.Shared.Messages;
 using Hp.PrintScanDoctor.Enums;
-using AppConstants = Hp.PrintScanDoctor.Shared.Utils.Constants;
 
 namespace IXVEVO.PrinterHealthMonitor
 {

@@ -4,14 +4,9 @@ using System.Linq;
 using System.Management;
 using System.Timers;
 using Hp.PrintScanDoctor;
-using Hp.PrintScanDoctor.Constants;
-using Hp.PrintScanDoctor.Db;
 using Hp.PrintScanDoctor.Issues;
-using Hp.PrintScanDoctor.Issues.Structs;
 using Hp.PrintScanDoctor.Issues.Utils;
 using Hp.PrintScanDoctor.Shared.Utils;
-using Win32;
-using IXVEVO.PrinterHealthMonitor.Properties;
 
 namespace IXVEVO.PrinterHealthMonitor
 {

@@ -12,18 +12,12 @@ namespace IXVEVO.PrinterHealthMonitor
     using Hp.PrintScanDoctor.Shared;
     using Hp.PrintScanDoctor.Shared.Utils;
     using Hp.PrintScanDoctor.Enums;
-    using Hp.PrintScanDoctor.Issues.Setup;
     using Hp.PrintScanDoctor.Helpers;
-    using Hp.DataCollection.Enums;
-    using Hp.PrintScanDoctor.Issues.Connectivity;
     using Hp.PrintScanDoctor.Issues.Utils;
     using IXVEVO.PrinterHealthMonitor.AppService;
-    using Hp.DataCollection.PrintQueue;
     using Hp.DataCollection;
-    using Hp.PrintScanDoctor.Shared.Communication;
     using HP.Jarvis.Discovery.Ble;
     using HP.Jarvis.Discovery;
-    using HP.Jarvis.Discovery.Compatibility;
     using Newtonsoft.Json;
     using System.Management;
 

@@ -1,19 +1,14 @@
 using System;
 using System.Diagnostics;
 using System.Linq;
-using Hp.PrintScanDoctor.PrintTrigger;
 using Windows.ApplicationModel.AppService;
 using System.Threading;
 using Windows.Foundation.Collections;
 using Windows.Foundation;
-using Hp.PrintScanDoctor.PsdClient;
 using Hp.PrintScanDoctor.Enums;
 using Hp.PrintScanDoctor;
-using Hp.PrintScanDoctor.PrintTrigger.Events;
-using Hp.PrintScanDoctor.PrintTrigger.Helpers;
 using Hp.PrintScanDoctor.Shared.Utils;
 using System.Management;
-using Hp.PrintScanDoctor.PrintTrigger.Plugin;
 using System.Collections.Generic;
 using Hp.PrintScanDoctor.Issues.Utils;
 using HP.Jarvis.Discovery.Ble;
@@ -21,20 +16,11 @@ using Hp.PrintScanDoctor.Issues;
 using Hp.PrintScanDoctor.Helpers;
 using IXVEVO.PrinterHealthMonitor.AppService;
 using System.Threading.Tasks;
-using System.Net.Http;
 using System.Net.Sockets;
-using Windows.ApplicationModel.Appointments;
-using Hp.PrintScanDoctor.DeviceDetection;
-using Hp.PrintScanDoctor.Shared.Utils.PnPExtensionHandling;
 using Newtonsoft.Json.Linq;
-using System.Text.Json;
 using System.Xml.XPath;
-using static Hp.PrintScanDoctor.DeviceDetection.Hp_Device_Detection;
-using Windows.Devices.Printers.Extensions;
 using Newtonsoft.Json;
-using Windows.ApplicationModel.Appointments.AppointmentsProvider;
 using System.Drawing.Drawing2D;
-using Hp.PrintScanDoctor.Handler;
 using System.Management.Instrumentation;
 using System.Collections.Concurrent;
 
@@ -205,63 +191,6 @@ namespace IXVEVO.PrinterHealthMonitor
             }
             LoggerUtil.LogExit($"LaunchHPSmart:{hpSmartLaunched}");
             return hpSmartLaunched;
-        }
-
-        private async Task<HpSmartAppConfigInfoResponse> IsPrinterExistsInHPSmartCarousel(string uuid, string modelName, string ipAddress)
-        {
-            LoggerUtil.LogEntry();
-            HpSmartAppConfigInfoResponse configInfo = new HpSmartAppConfigInfoResponse();
-            Windows.ApplicationModel.AppService.AppServiceConnection connection = null;
-
-            try
-            {
-                connection = new Windows.ApplicationModel.AppService.AppServiceConnection
-                {
-                    AppServiceName = "AIPluginAppService",
-                    PackageFamilyName = "AD2F1837.HPPrinterControl_v10z8vjag6ke6"
-                };
-                connection.RequestReceived += Connection_RequestReceived;
-                connection.ServiceClosed += Connection_ServiceClosed;
-                Windows.ApplicationModel.AppService.AppServiceConnectionStatus status = await connection.OpenAsync();
-                if (status != Windows.ApplicationModel.AppService.AppServiceConnectionStatus.Success)
-                {
-                    LoggerUtil.LogInfo(string.Format("Failed to open AppService connection with status: {0}", status));
-                }
-                else
-                {
-                    Windows.Foundation.Collections.ValueSet message = new Windows.Foundation.Collections.ValueSet();
-                    message.Add("Command", "PSA_FW_UPDATE_NOTIFICATION");
-                    message.Add("Uuid", uuid);
-                    message.Add("ModelName", modelName);
-                    message.Add("IpAddress", ipAddress);
-
-                    Windows.ApplicationModel.AppService.AppServiceResponse response = await connection.SendMessageAsync(message);
-                    if (response != null)
-                    {
-                        configInfo.IsPrinterExists = ((bool)response.Message["IsPrinterExists"]) == true ? true : false;
-                        configInfo.IsEnterpriseOrRemoteManagedPrinter = ((bool)response.Message["IsEnterpriseOrRemoteManagedPrinter"]) == true ? true : false;
-                        configInfo.EnabledAppUX = ((bool)response.Message["EnabledAppUX"]) == true ? true : false;
-                        configInfo.IsPrinterSupportsSPT = ((bool)response.Message["IsPrinterSupportsSPT"]) == true ? true : false;
-                        configInfo.IsLowInk = ((bool)response.Message["IsLowInk"]) == true ? true : false;
-                        configInfo.IsOutOfInk = ((bool)response.Message["IsOutOfInk"]) == true ? true : false;
-                        configInfo.IsPrinterOffline = ((bool)response.Message["IsPrinterOffline"]) == true ? true : false;
-                        configInfo.IsAutoLaunchAllowed = ((bool)response.Message["IsAutoLaunchAllowed"]) == true ? true : false;
-                        configInfo.OemName = ((string)response.Message["OemName"]);
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                LoggerUtil.LogException(ex);
-                LoggerUtil.LogError("Exception occured while fetching config info");
-            }
-
-            LoggerUtil.LogExit($"fetching config info = {configInfo.IsPrinterExists}");
-            if (connection != null)
-            {
-                connection.Dispose();
-            }
-            return configInfo;
         }
 
         private void Connection_ServiceClosed(Windows.ApplicationModel.AppService.AppServiceConnection sender, Windows.ApplicationModel.AppService.AppServiceClosedEventArgs args)

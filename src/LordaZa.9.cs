@@ -18,7 +18,7 @@ namespace IXVEVO.PrinterHealthMonitor
         /// </summary>
         private async Task LaunchSPT(string protocolURI, string installedPrinterUuid, bool userOptInValue)
         {
-            hpSmartLaunched = await LaunchHPSmart(protocolURI);
+            bool hpSmartLaunched = LaunchHPSmart(protocolURI);
             if (!hpSmartLaunched)
             {
                 // Telemetry for the matched BLE device is captured before the device is disposed,

@@ -6,23 +6,14 @@ using System.Management;
 using System.Threading.Tasks;
 using Hp.DataCollection;
 using Hp.PrintScanDoctor;
-using Hp.PrintScanDoctor.BeaconService;
 using Hp.PrintScanDoctor.Enums;
 using Hp.PrintScanDoctor.Issues;
 using Hp.PrintScanDoctor.Issues.Utils;
 using Hp.PrintScanDoctor.Job;
-using Hp.PrintScanDoctor.RateLimiter;
-using Hp.PrintScanDoctor.SnmpClient;
-using Hp.PrintScanDoctor.SoapClient;
-using Hp.PrintScanDoctor.Ticketing;
-using Hp.PrintScanDoctor.Utils;
 using HP.Jarvis.Discovery.Ble;
 using IXVEVO.PrinterHealthMonitor.AppService;
 using Hp.PrintScanDoctor.Shared.Utils;
-using HP.Jarvis.DeviceServices.Utils;
 using Windows.ApplicationModel;
-using Spc = Hp.PrintScanDoctor.Shared.PsdrConstants;
-using Hp.PrintScanDoctor.Shared.Enums;
 
 
 namespace IXVEVO.PrinterHealthMonitor
@@ -137,28 +128,6 @@ namespace IXVEVO.PrinterHealthMonitor
             return appconfigInfo;
         }
 
-       /// <summary>
-       /// Only the queue-specific arguments vary. The app identity, transport and version fields
-       /// sent with every toast are fixed values.
-       /// </summary>
-       private async Task<HpSmartAppToastMessageInvokeResponse> InvokeToastMessage(string uuid, string modelName, string QueueName, string FirmwareUpdateRequired)
-        {  
-
-            var response = new HpSmartAppToastMessageInvokeResponse();
-
-                var appID = ConstsUtil.HPSmartUwpPackageAppId;
-                var appTitle = "HP Smart";
-                var appLogo = "ms-appx:///SmartAssets/HPSmartApp/ApplicationLogo.altform-unplated_targetsize-16.png";
-                var appStackType = "msi";
-                var appTransportType = "USB";
-                var appInstalledVersion = "29.11.0.6291";
-
-                // INVOKE A TOAST NOTIFICATION
-                response = await AppServiceClient.InvokeAppToastNotification(appID, appTitle, appLogo, appStackType, appTransportType, appInstalledVersion, uuid, modelName, QueueName, FirmwareUpdateRequired);
-                LoggerUtil.LogInfo($"InvokeToastNotification=" + response.InvokeToastNotification);
-
-            return response;
-        }
         /// <summary>
         /// Builds one text block per test. A null response gives a one-line notice instead. If any
         /// part throws, for example a null DiagnoseInfo or FixInfo, the exception is logged and an
