@@ -207,12 +207,20 @@ namespace IXVEVO.PrinterHealthMonitor
         private void WriteDiagonasticData()
         {
             LoggerUtil.LogEntry();
+            if (IsLogDumpingEnabled())
+            {
+                File.WriteAllText(PrintReportFileName, DiagnosticsOutputBuffer);
+            }
             LoggerUtil.LogExit();
         }
 
         private void WriteDiagonasticData(string printQueueName, List<PsdrTestResponse> responses)
         {
             LoggerUtil.LogEntry();
+            foreach (var response in responses)
+            {
+                DiagnosticsOutputBuffer += GetFormattedStringForRunSingleTest(printQueueName, response);
+            }
             LoggerUtil.LogExit();
         }
 

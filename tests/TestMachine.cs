@@ -59,7 +59,6 @@ namespace PrinterHealthMonitor.Tests
         void UseThisMachine()
         {
             Environment.SetEnvironmentVariable("PHM_MACHINE", Folder);
-            Environment.SetEnvironmentVariable("TMPDIR", Folder);
             var bin = Path.Combine(RepoRoot, "stubs", "bin");
             var path = Environment.GetEnvironmentVariable("PATH");
             if (!path.StartsWith(bin)) Environment.SetEnvironmentVariable("PATH", bin + Path.PathSeparator + path);
