@@ -18,9 +18,10 @@ namespace Hp.PrintScanDoctor.Enums
 
     public enum NetworkConnectionType { None, Wifi, Wired, Cellular }
 
-    public enum MonitorExecutionPolicy { AlwaysExecute, NeverExecute }
+    /// <summary>The record's MEP; 2, "not set" in the configuration, is the tied profile.</summary>
+    public enum MonitorExecutionPolicy { AlwaysExecute = 0, NeverExecute = 1 }
 
-    public enum MonitorExecutionProfile { Disabled, EnableForAllPrintQueues, EnableForTiedPrintQueues }
+    public enum MonitorExecutionProfile { EnableForTiedPrintQueues = 2, EnableForAllPrintQueues = 3 }
 
     public enum PSDRReg { LUC }
 

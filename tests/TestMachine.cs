@@ -88,7 +88,7 @@ namespace PrinterHealthMonitor.Tests
         public (int exitCode, string log) RunProgram()
         {
             UseThisMachine();
-            var start = new ProcessStartInfo("mono", $"\"{typeof(LordaZa).Assembly.Location}\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrinterHealthMonitor.exe")}\"") { UseShellExecute = false, RedirectStandardOutput = true };
             using (var process = Process.Start(start))
             {
                 var log = process.StandardOutput.ReadToEnd();
