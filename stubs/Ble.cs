@@ -9,7 +9,7 @@ namespace HP.Jarvis.Discovery.Ble
 
     public enum SystemBleState { Off, On, SystemDeviceFound }
 
-    public enum HpBleNetworkConnectionState { Idle, AssociationInProgress, PreConnectedToneLocked, Connected, Failed }
+    public enum HpBleNetworkConnectionState { Idle, AssociationInProgress, PreConnectedToneLocked, Connected }
 
     public class SystemBleInfo
     {
@@ -29,7 +29,7 @@ namespace HP.Jarvis.Discovery.Ble
 
     public class HpBlePeripheralOpnCapabilities
     {
-        public enum CommandType { ResetNetworkDefaults, Identify }
+        public enum CommandType { ResetNetworkDefaults }
 
         public CommandType[] Commands { get; set; } = new CommandType[0];
 

@@ -6,7 +6,7 @@ namespace Hp.PrintScanDoctor.Enums
 {
     public enum PsdrResult
     {
-        Success, Failure, ProblemsDetected, NoProblemsDetected, UWPAppMissing, WiFiConnectionIssue, PrinterInCarousel,
+        Success, ProblemsDetected, NoProblemsDetected, UWPAppMissing, WiFiConnectionIssue, PrinterInCarousel,
         SPT_SUCCESS, SPT_TIMEOUT, SPT_UNEXPECTED_EXCEPTION, SPT_APP_RESPONSE_FAILED, FR_FAILED, FR_TIMEOUT_EXPIRED, POSTCONDITION_FAILED
     }
 
@@ -16,7 +16,7 @@ namespace Hp.PrintScanDoctor.Enums
 
     public enum DeviceConnection { Any, Network, Usb, Bluetooth }
 
-    public enum NetworkConnectionType { None, Wifi, Wired, Cellular }
+    public enum NetworkConnectionType { None, Wifi, Wired }
 
     /// <summary>The record's MEP; 2, "not set" in the configuration, is the tied profile.</summary>
     public enum MonitorExecutionPolicy { AlwaysExecute = 0, NeverExecute = 1 }

@@ -25,7 +25,7 @@ namespace Windows.Foundation.Collections
 
 namespace Windows.UI.Notifications
 {
-    public enum NotificationSetting { Enabled, DisabledForApplication, DisabledForUser, DisabledByGroupPolicy, DisabledByManifest }
+    public enum NotificationSetting { Enabled, DisabledForApplication, DisabledForUser }
 
     public class ToastNotifier
     {
@@ -43,9 +43,7 @@ namespace Windows.ApplicationModel.AppService
     using Windows.Foundation;
     using Windows.Foundation.Collections;
 
-    public enum AppServiceConnectionStatus { Success, AppNotInstalled, AppUnavailable, AppServiceUnavailable, Unknown }
-
-    public enum AppServiceResponseStatus { Success, Failure }
+    public enum AppServiceConnectionStatus { Success, AppNotInstalled, AppServiceUnavailable }
 
     public class AppServiceClosedEventArgs : EventArgs
     {
@@ -58,7 +56,6 @@ namespace Windows.ApplicationModel.AppService
     public class AppServiceResponse
     {
         public ValueSet Message { get; set; } = new ValueSet();
-        public AppServiceResponseStatus Status { get; set; }
     }
 
     public class AppServiceConnection : IDisposable
