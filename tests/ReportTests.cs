@@ -21,12 +21,9 @@ namespace PrinterHealthMonitor.Tests
                 state["tests"] = JObject.Parse(@"{ 'OfficeJet Pro 9010 (Office)': { 'Driver': { 'result': 'ProblemsDetected',
                     'problems': [ 'Driver is out of date' ], 'fixActions': [ { 'problemId': 'OldDriver', 'description': 'Updated driver', 'status': 'Fixed' } ] } } }");
             });
-            // Mono reads the temp folder once per process, so the report lands in the test run's own.
-            var reportFile = Path.Combine(Path.GetTempPath(), "mPSDrMon_9E8B3DEB-25DC-4143-BA5A-8CDE380CEA25.txt");
-            File.Delete(reportFile);
-            machine.Start();
+            machine.RunProgram();
 
-            var report = File.ReadAllText(reportFile);
+            var report = File.ReadAllText(Path.Combine(machine.Folder, "mPSDrMon_9E8B3DEB-25DC-4143-BA5A-8CDE380CEA25.txt"));
             var blocks = report.Split(new[] { "\tTEST ID: " }, System.StringSplitOptions.RemoveEmptyEntries);
             Assert.Equal(10, blocks.Length);
             Assert.All(blocks.Take(5), b => Assert.Contains("Print Queue Name: OfficeJet Pro 9010 (Office)", b));

@@ -84,11 +84,15 @@ namespace PrinterHealthMonitor.Tests
             return log.ToString();
         }
 
-        /// <summary>Runs the built program as a child process, for jobs that end the process.</summary>
+        /// <summary>
+        /// Runs the built program as a child process with this folder as its temp folder, for jobs
+        /// that end the process or write to the temp folder (Mono reads it once per process).
+        /// </summary>
         public (int exitCode, string log) RunProgram()
         {
             UseThisMachine();
             var start = new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PrinterHealthMonitor.exe")}\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            start.EnvironmentVariables["TMPDIR"] = Folder;
             using (var process = Process.Start(start))
             {
                 var log = process.StandardOutput.ReadToEnd();
