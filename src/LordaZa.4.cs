@@ -58,9 +58,9 @@ namespace IXVEVO.PrinterHealthMonitor
                     psdr.UnInstallBinary();
                     ClenupMonitorTask();
                 }
-                // This aborts under all-queue profiles whatever the policy is. For tied queues it
-                // aborts only when the policy is NeverExecute.
-                if ((uint)MonitorExecutionProfile.EnableForAllPrintQueues == mepFtp || ((uint)MonitorExecutionProfile.EnableForTiedPrintQueues == mepFtp && (uint)MonitorExecutionPolicy.NeverExecute == execPolicy))
+                // Under the all-queue or the tied profile this aborts only when the policy is
+                // NeverExecute.
+                if (((uint)MonitorExecutionProfile.EnableForAllPrintQueues == mepFtp || (uint)MonitorExecutionProfile.EnableForTiedPrintQueues == mepFtp) && (uint)MonitorExecutionPolicy.NeverExecute == execPolicy)
                 {
                     LoggerUtil.LogExit($"Aborting the monitor because execution policy is {MonitorExecutionPolicy.NeverExecute}");
                     return;

@@ -136,9 +136,10 @@ namespace IXVEVO.PrinterHealthMonitor
             // strictly between 0 and 15. An age of 0 or less, or of 15 or more, is ignored.
             if (printJobInfo.LatestPrintJobEvents.Count > 0 && (printJobInfo.LatestEvent800Age < 15 && printJobInfo.LatestEvent800Age > 0))
             {
-                // Only the first three characters of the age are logged. For example, 12.75 is
-                // logged as "12.".
-                LoggerUtil.LogInfoWithContext2(String.Format("PJTrgr:{0}_{1}", printJobInfo.LatestEventPrintJobID, printJobInfo.LatestEvent800Age.ToString().Substring(0, 3)));
+                // At most the first three characters of the age are logged. For example, 12.75 is
+                // logged as "12." and 5 as "5".
+                string age = printJobInfo.LatestEvent800Age.ToString();
+                LoggerUtil.LogInfoWithContext2(String.Format("PJTrgr:{0}_{1}", printJobInfo.LatestEventPrintJobID, age.Substring(0, Math.Min(3, age.Length))));
                 isJobTrigger = true;
             }
             LoggerUtil.LogExit();
@@ -152,7 +153,8 @@ namespace IXVEVO.PrinterHealthMonitor
             // does not read the log again. The window is strictly between 0 and 15.
             if (printJobInfo != null && (printJobInfo.LatestEvent300Age < 15 && printJobInfo.LatestEvent300Age > 0))
             {
-                LoggerUtil.LogInfoWithContext2("APTrgr:" + printJobInfo.LatestEvent300Age.ToString().Substring(0, 3));
+                string age = printJobInfo.LatestEvent300Age.ToString();
+                LoggerUtil.LogInfoWithContext2("APTrgr:" + age.Substring(0, Math.Min(3, age.Length)));
                 isAddPrinter = true;
             }
             LoggerUtil.LogExit();

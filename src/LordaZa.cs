@@ -396,8 +396,8 @@ namespace IXVEVO.PrinterHealthMonitor
                 //when device is not supporting snmp like USB only device will have short name like "OfficeJet Pro
                 //we only perform this match for USB only devices
                 if (!string.IsNullOrEmpty(printQueue.FriendlyName) 
-                    && printQueue.PortNamePnPData.ToLower().Contains("usb")
-                    && printQueue.FriendlyName.ToLower().Equals(device.FriendlyName.ToLower()))
+                    && printQueue.PortNamePnPData?.ToLower().Contains("usb") == true
+                    && printQueue.FriendlyName.ToLower().Equals(device.FriendlyName?.ToLower()))
                 {
                     LoggerUtil.LogInfoWithContext2("MdlMatch");
                     printQueueAdded = CheckConnectionTypeAndAddPrintQueue(printQueue, device, ref printQueueList);

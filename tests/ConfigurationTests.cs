@@ -83,7 +83,7 @@ namespace PrinterHealthMonitor.Tests
         }
 
         [Theory]
-        [InlineData(3, "", true)]
+        [InlineData(3, "", false)]
         [InlineData(2, "MEP=1;", true)]
         [InlineData(2, "MEP=0;", false)]
         public void ExecutionPolicyAbortsBeforeAnyInstall(int profile, string record, bool aborts)

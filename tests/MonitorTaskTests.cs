@@ -58,6 +58,25 @@ namespace PrinterHealthMonitor.Tests
             Assert.Empty(machine.Actions("RunSingleTest"));
         }
 
+        [Theory]
+        [InlineData(null, "OfficeJet Pro 9010")]
+        [InlineData("USBPRINT\\Laser107w", null)]
+        public void QueueWithoutPortDataOrDeviceWithoutNameDoesNotStopTheOthers(string portPnPData, string deviceName)
+        {
+            var machine = new TestMachine(state =>
+            {
+                var first = CopyQueue(state, "Laser 107w");
+                first["ContainerID"] = "{00000000-0000-0000-0000-000000000107}";
+                first["PortNamePnPData"] = portPnPData;
+                first.Remove();
+                Queues(state).Insert(0, first);
+                state["onlinePrinters"][0]["FriendlyName"] = deviceName;
+            });
+            machine.Start();
+
+            Assert.Equal(new[] { NetworkQueue }, machine.Actions("RunSingleTest").Select(t => (string)t["queue"]).Distinct());
+        }
+
         static void Migratable(JObject state)
         {
             CopyQueue(state, "OfficeJet Pro 9010 (Office)")["PortName"] = "WSD-5b1e1f3a-0003";

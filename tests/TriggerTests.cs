@@ -1,4 +1,7 @@
 using System.Linq;
+using System.Reflection;
+using Hp.PrintScanDoctor.Job;
+using IXVEVO.PrinterHealthMonitor;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -74,6 +77,16 @@ namespace PrinterHealthMonitor.Tests
             Assert.Contains("Aborting the monitor execution just after queue creation.", log);
             Assert.Empty(machine.Actions("RunSingleTest"));
             Assert.DoesNotContain(machine.Read()["actions"], a => ((string)a["action"]).StartsWith("Install"));
+        }
+
+        [Fact]
+        public void WholeSecondAgeOfAnAddedPrinterIsATrigger()
+        {
+            var monitor = new LordaZa();
+            var field = typeof(LordaZa).GetField("printJobInfo", BindingFlags.NonPublic | BindingFlags.Instance);
+            ((PrintJobInfo)field.GetValue(monitor)).LatestEvent300Age = 5;
+
+            Assert.True((bool)typeof(LordaZa).GetMethod("IsAddPrinterTrigger", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(monitor, null));
         }
 
         static void AddSmartTank(JObject state) => ((JArray)state["onlinePrinters"]).Add(JObject.Parse(

@@ -15,7 +15,7 @@ namespace Hp.PrintHealthMonitor.Constants
         /// would need doubling. The script retries the rd command up to 200 times, waiting about
         /// one second between tries, then deletes its own file through %0.
         /// </summary>
-        public const string BatchFileCommand = "@echo off\nset /a F=-1\n:loop\nrd /s /q \"{0}\"\nset /a F += 1\nif % F % LSS  200 TIMEOUT / T 1\nif % F % LSS  200  GOTO loop\nrd /s /q %0";
+        public const string BatchFileCommand = "@echo off\nset /a F=-1\n:loop\nrd /s /q \"{0}\"\nset /a F += 1\nif %F% LSS  200 TIMEOUT /T 1\nif %F% LSS  200  GOTO loop\nrd /s /q %0";
 
 
         public const string File_Logging_Envirounment_VarirableName = "ENABLE_PSDR_LOGGING";
