@@ -509,9 +509,10 @@ namespace IXVEVO.PrinterHealthMonitor
                 // query fails, an empty string is returned.
                 var scope = new ManagementScope(@"\\.\root\cimv2");
                 var query = new ObjectQuery("SELECT * FROM Win32_ComputerSystem");
-                var searcher = new ManagementObjectSearcher(scope, query);
+                using var searcher = new ManagementObjectSearcher(scope, query);
+                using var results = searcher.Get();
 
-                foreach (var countItem in searcher.Get())
+                foreach (var countItem in results)
                 {
                     userName = ((ManagementObject)countItem)["UserName"].ToString();
                     if (userName != "")

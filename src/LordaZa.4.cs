@@ -131,7 +131,7 @@ namespace IXVEVO.PrinterHealthMonitor
                                 LoggerUtil.LogInfo("StatusCategory: " + statusCategory);
                                 LoggerUtil.LogInfo("SessionID: " + dfshInfo.AppSessionUuid);
                                 //Construct URI and launch HP Smart.
-                                string protocolUri = "hp-smart:///?command=dfshlaunch&printqueuename=" + printJobInfo.QueueData.FriendlyName + "&productnumber=" + productNumber + "&productseriesname=" + productSeries + "&statuscategory=" + statusCategory + "&sessionid=" + dfshInfo.AppSessionUuid;
+                                string protocolUri = "hp-smart:///?command=dfshlaunch&printqueuename=" + Uri.EscapeDataString(printJobInfo.QueueData.FriendlyName) + "&productnumber=" + productNumber + "&productseriesname=" + productSeries + "&statuscategory=" + statusCategory + "&sessionid=" + dfshInfo.AppSessionUuid;
                                 LoggerUtil.LogInfo("DfSH Protocol URI: " + protocolUri);
 
                                 //Invoke HP Smart with URI to launch help flow
@@ -182,7 +182,7 @@ namespace IXVEVO.PrinterHealthMonitor
 
         private string ReadWindowsOSEvents(string arguments)
         {
-            Process process = new Process();
+            using Process process = new Process();
             process.StartInfo.WindowStyle = ProcessWindowStyle.Hidden;
             process.StartInfo.FileName = "wevtutil.exe";
             process.StartInfo.Arguments = arguments;

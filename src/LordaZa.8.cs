@@ -244,6 +244,10 @@ namespace IXVEVO.PrinterHealthMonitor
                 LoggerUtil.LogInfo("Exception occured while invoking Toast message for PSA migration");
                 toastInvokeResponse.Status = "Failure";
             }
+            finally
+            {
+                connection?.Dispose();
+            }
             LoggerUtil.LogExit($"Toast message invoke from HP Smart App = {toastInvokeResponse.InvokeToastNotification}");
             return toastInvokeResponse;
         }

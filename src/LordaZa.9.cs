@@ -45,7 +45,7 @@ namespace IXVEVO.PrinterHealthMonitor
             {
                 // A fresh connection is created on each call and kept only in this local, not in a
                 // shared field.
-                AppServiceConnection m_appServiceClient = new AppServiceConnection()
+                using AppServiceConnection m_appServiceClient = new AppServiceConnection()
                 {
                     AppServiceName = PrintHealthMonitorConstants.UCDEAppServiceName,
                     PackageFamilyName = PrintHealthMonitorConstants.HPSmartPackageFamilyName

@@ -102,7 +102,7 @@ namespace PrinterHealthMonitor.Tests
             Assert.Equal("WiFiConnectionIssue", (string)telemetry["dfsh"]["DiagResult"]);
             Assert.True((bool)telemetry["dfsh"]["IsDfSHFlow"]);
             Assert.Contains("IHS=", (string)telemetry["dfsh"]["DiagContext"]);
-            Assert.Contains("DfSH Protocol URI: hp-smart:///?command=dfshlaunch&printqueuename=OfficeJet Pro 9010 (Network)" +
+            Assert.Contains("DfSH Protocol URI: hp-smart:///?command=dfshlaunch&printqueuename=OfficeJet%20Pro%209010%20%28Network%29" +
                 "&productnumber=3UK83A&productseriesname=OfficeJet Pro 9010&statuscategory=WIFI&sessionid=", log);
         }
 

@@ -86,6 +86,10 @@ namespace IXVEVO.PrinterHealthMonitor.AppService
                 LoggerUtil.LogException(ex);
                 result.Status = Constants.PrintHealthMonitorConstants.Failure;
             }
+            finally
+            {
+                connection?.Dispose();
+            }
             LoggerUtil.LogExit($"OptInChoice = {result.psdrConfigSettings.userOptInValue}, AppDeployedUuid = {result.psdrConfigSettings.hpSmartAppDeployedUUID}, HPSmartInstalledVersion = {result.psdrConfigSettings.hpSmartInstalledVersion}, HPSmartAppStackType = {result.psdrConfigSettings.hpSmartAppStackType}");
             return result;
         }
