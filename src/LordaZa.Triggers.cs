@@ -134,7 +134,7 @@ namespace IXVEVO.PrinterHealthMonitor
             printJobInfo?.Parse(ReadWindowsOSEvents(PrintServiceEventsArgs), 0);
             // This is a job trigger only when events exist and the latest 800 event age lies
             // strictly between 0 and 15. An age of 0 or less, or of 15 or more, is ignored.
-            if (printJobInfo.LatestPrintJobEvents.Count > 0 && (printJobInfo.LatestEvent800Age < 15 && printJobInfo.LatestEvent800Age > 0))
+            if (printJobInfo.LatestPrintJobEvents.Count > 0 && (printJobInfo.LatestEvent800Age < MaxPrintJobEventAgeInSeconds && printJobInfo.LatestEvent800Age > 0))
             {
                 // At most the first three characters of the age are logged. For example, 12.75 is
                 // logged as "12." and 5 as "5".
@@ -151,7 +151,7 @@ namespace IXVEVO.PrinterHealthMonitor
             var isAddPrinter = false;
             // This uses the 300 event age left by the last parse of the print-service events and
             // does not read the log again. The window is strictly between 0 and 15.
-            if (printJobInfo != null && (printJobInfo.LatestEvent300Age < 15 && printJobInfo.LatestEvent300Age > 0))
+            if (printJobInfo != null && (printJobInfo.LatestEvent300Age < MaxAddPrinterEventAgeInSeconds && printJobInfo.LatestEvent300Age > 0))
             {
                 string age = printJobInfo.LatestEvent300Age.ToString();
                 LoggerUtil.LogInfoWithContext2("APTrgr:" + age.Substring(0, Math.Min(3, age.Length)));
