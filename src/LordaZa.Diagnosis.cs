@@ -16,6 +16,7 @@ using System.Management;
 using System.Reflection.Emit;
 using System.Threading.Tasks;
 using System.Xml.Linq;
+using Hp.PrintHealthMonitor.Constants;
 
 namespace IXVEVO.PrinterHealthMonitor
 {
@@ -257,7 +258,7 @@ namespace IXVEVO.PrinterHealthMonitor
                 // The per-user registry value is read first because it works without a Windows
                 // Runtime app context.
                 using (var regKey = Registry.CurrentUser.OpenSubKey(
-                    @"Software\Microsoft\Windows\CurrentVersion\PushNotifications"))
+                    PrintHealthMonitorConstants.PushNotificationsRegistryPath))
                 {
                     if (regKey != null)
                     {
@@ -507,14 +508,14 @@ namespace IXVEVO.PrinterHealthMonitor
             {
                 // Takes the first Win32_ComputerSystem entry with a non-empty UserName. If the
                 // query fails, an empty string is returned.
-                var scope = new ManagementScope(@"\\.\root\cimv2");
-                var query = new ObjectQuery("SELECT * FROM Win32_ComputerSystem");
+                var scope = new ManagementScope(PrintHealthMonitorConstants.ManagementScopePath);
+                var query = new ObjectQuery(PrintHealthMonitorConstants.LoggedInUserNameQuery);
                 using var searcher = new ManagementObjectSearcher(scope, query);
                 using var results = searcher.Get();
 
                 foreach (var countItem in results)
                 {
-                    userName = ((ManagementObject)countItem)["UserName"].ToString();
+                    userName = ((ManagementObject)countItem)[PrintHealthMonitorConstants.UserPropertyName].ToString();
                     if (userName != "")
                     {
                         break;

@@ -23,6 +23,7 @@ using Newtonsoft.Json;
 using System.Drawing.Drawing2D;
 using System.Management.Instrumentation;
 using System.Collections.Concurrent;
+using Hp.PrintHealthMonitor.Constants;
 
 namespace IXVEVO.PrinterHealthMonitor
 {
@@ -211,8 +212,8 @@ namespace IXVEVO.PrinterHealthMonitor
             {
                 connection = new Windows.ApplicationModel.AppService.AppServiceConnection
                 {
-                    AppServiceName = "AIPluginAppService",
-                    PackageFamilyName = "AD2F1837.HPPrinterControl_v10z8vjag6ke6"
+                    AppServiceName = PrintHealthMonitorConstants.HpSmartAppServiceName,
+                    PackageFamilyName = PrintHealthMonitorConstants.HPSmartPackageFamilyName
                 };
                 connection.RequestReceived += Connection_RequestReceived;
                 connection.ServiceClosed += Connection_ServiceClosed;
@@ -225,11 +226,11 @@ namespace IXVEVO.PrinterHealthMonitor
                 else
                 {
                     Windows.Foundation.Collections.ValueSet message = new Windows.Foundation.Collections.ValueSet();
-                    message.Add("Command", "PSA_DRIVER_UPDATE_NOTIFICATION");
-                    message.Add("Uuid", uuid);
-                    message.Add("ModelName", modelName);
-                    message.Add("QueueName", QueueName);
-                    message.Add("FirmWareUpdateRequired", FirmwareUpdateRequired);
+                    message.Add(PrintHealthMonitorConstants.Command, PrintHealthMonitorConstants.InvokeToastMessage);
+                    message.Add(PrintHealthMonitorConstants.UUID, uuid);
+                    message.Add(PrintHealthMonitorConstants.ModelName, modelName);
+                    message.Add(PrintHealthMonitorConstants.QueueName, QueueName);
+                    message.Add(PrintHealthMonitorConstants.FirmWareUpdateRequired, FirmwareUpdateRequired);
 
                     Windows.ApplicationModel.AppService.AppServiceResponse response = await connection.SendMessageAsync(message);
                     if (response != null)

@@ -24,6 +24,7 @@ using System.Threading;
 using System.Timers;
 using Windows.ApplicationModel;
 using Windows.ApplicationModel.AppService;
+using Hp.PrintHealthMonitor.Constants;
 
 namespace IXVEVO.PrinterHealthMonitor
 {
@@ -51,7 +52,7 @@ namespace IXVEVO.PrinterHealthMonitor
                 LoggerUtil.LogInfoWithContext2("NTSvcSts:1");
                 // If the companion app is missing, the helper binaries and the monitor task are
                 // removed, and the code below still runs.
-                PsdrResult psdrAppResult = psdr.IsAppInstalled("AD2F1837.HPPrinterControl_v10z8vjag6ke6");
+                PsdrResult psdrAppResult = psdr.IsAppInstalled(PrintHealthMonitorConstants.HPSmartPackageFamilyName);
                 if (psdrAppResult == PsdrResult.UWPAppMissing)
                 {
                     psdr.UninstallDjRip();

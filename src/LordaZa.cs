@@ -14,6 +14,7 @@ using HP.Jarvis.Discovery.Ble;
 using IXVEVO.PrinterHealthMonitor.AppService;
 using Hp.PrintScanDoctor.Shared.Utils;
 using Windows.ApplicationModel;
+using Hp.PrintHealthMonitor.Constants;
 
 
 namespace IXVEVO.PrinterHealthMonitor
@@ -196,7 +197,7 @@ namespace IXVEVO.PrinterHealthMonitor
             return strTest;
         }
 
-        private string PrintReportFileName { get => $@"{Path.GetTempPath()}{Path.DirectorySeparatorChar}mPSDrMon_9E8B3DEB-25DC-4143-BA5A-8CDE380CEA25.txt"; }
+        private string PrintReportFileName { get => string.Format(PrintHealthMonitorConstants.TempLogFileName, Path.GetTempPath(), Path.DirectorySeparatorChar); }
 
         private bool IsLogDumpingEnabled() 
         { 
@@ -445,7 +446,7 @@ namespace IXVEVO.PrinterHealthMonitor
                         rQueueFriendlyName = printQueue.FriendlyName;
                         isRQueueInstalled = true;
                     }
-                    else if(printQueue.FriendlyName.Contains("Scan Only -") || printQueue.FriendlyName.Contains("DO NOT DELETE - Needed for "))
+                    else if(printQueue.FriendlyName.Contains(PrintHealthMonitorConstants.WSD_SCAN_ONLY) || printQueue.FriendlyName.Contains(PrintHealthMonitorConstants.WSD_DO_NOT_DEL_NEEDED))
                     {
                         LoggerUtil.LogInfoWithContext2("SkipScanQ");
                     }

@@ -30,8 +30,8 @@ namespace Hp.PrintHealthMonitor.Constants
 
 
         /// <summary>
-        /// The configuration request and the carousel lookup both use this service name;
-        /// HpSmartAppServiceName is not used by the code here.
+        /// The configuration request and the carousel lookup both use this service name; the
+        /// toast request uses HpSmartAppServiceName.
         /// </summary>
         public const string UCDEAppServiceName = "InProcessAppService";
         public const string HpSmartAppServiceName = "AIPluginAppService";
