@@ -515,7 +515,7 @@ namespace IXVEVO.PrinterHealthMonitor
 
                 foreach (var countItem in results)
                 {
-                    userName = ((ManagementObject)countItem)[PrintHealthMonitorConstants.UserPropertyName].ToString();
+                    userName = countItem[PrintHealthMonitorConstants.UserPropertyName].ToString();
                     if (userName != "")
                     {
                         break;

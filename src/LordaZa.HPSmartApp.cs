@@ -25,7 +25,7 @@ namespace IXVEVO.PrinterHealthMonitor
                 // since disposal comes next and the capture reads that device.
                 sptInfo.CapturePrinterBleTeleData(matchedBleDevice, false);
                 DisposeBleDevice();
-                sptInfo.DiagResult = PsdrResult.POSTCONDITION_FAILED.ToString(); ;
+                sptInfo.DiagResult = PsdrResult.POSTCONDITION_FAILED.ToString();
                 // Appends to the running diagnostic context rather than replacing it, so earlier
                 // entries stay in place.
                 sptInfo.DiagContext.Append("PLS=0;");

@@ -60,7 +60,6 @@ namespace IXVEVO.PrinterHealthMonitor
         private void InvokeSPT()
         {
             LoggerUtil.LogEntry();
-            bool hpSmartLaunched = false;
             try
             {
                 string protocolURI = "hp-smart:///?command=sptlaunch&printeruuid=" + printerUUID + "&sessionid=" + sptInfo.AppSessionUuid;
@@ -235,7 +234,7 @@ namespace IXVEVO.PrinterHealthMonitor
                     Windows.ApplicationModel.AppService.AppServiceResponse response = await connection.SendMessageAsync(message);
                     if (response != null)
                     {
-                        toastInvokeResponse.InvokeToastNotification = ((response.Message["IsToastNotificationInvoked"]).ToString().ToLower().Equals("true")) == true ? true : false;
+                        toastInvokeResponse.InvokeToastNotification = response.Message["IsToastNotificationInvoked"].ToString().ToLower().Equals("true");
                     }
                 }
             }

@@ -97,7 +97,7 @@ namespace IXVEVO.PrinterHealthMonitor
                         }
                         else
                         {
-                            DfSHRequest dfshRequest = new DfSHRequest {BleDevice = matchedBleDevice, IsDeviceBlinkingBlue = isDeviceBlinkingBlue, IsResetNetworkDefaultsSupport = isResetNetworkDefaultsSupport, IsSPTSupport = (bool?)(sptEnabled?.ToLower()?.Equals("true") == true), NetworkSummary = networkSummary, PrinterUUID = printerUUID, QueueData = printJobInfo.QueueData, SystemBleInfo = sysBleInfo};
+                            DfSHRequest dfshRequest = new DfSHRequest {BleDevice = matchedBleDevice, IsDeviceBlinkingBlue = isDeviceBlinkingBlue, IsResetNetworkDefaultsSupport = isResetNetworkDefaultsSupport, IsSPTSupport = sptEnabled?.ToLower()?.Equals("true") == true, NetworkSummary = networkSummary, PrinterUUID = printerUUID, QueueData = printJobInfo.QueueData, SystemBleInfo = sysBleInfo};
                             // This blocks on the async checks, because Start runs synchronously.
                             dfshInfo = DfSHHelper.PerformDfSHChecks(dfshRequest).Result;
                             // The BLE device is released before the help flow is launched,

@@ -17,11 +17,10 @@ namespace IXVEVO.PrinterHealthMonitor
         private void LogPrintJobTriggerDetails()
         {
             LoggerUtil.LogEntry();
-            string latestEventsWithInfo;
             // The text starts with the event count and lists each event followed by a comma. For
             // three events it reads "3 [a,b,c,", and the closing bracket is added when it is
             // logged.
-            latestEventsWithInfo = string.Format("{0} [", printJobInfo.LatestPrintJobEvents.Count());
+            string latestEventsWithInfo = string.Format("{0} [", printJobInfo.LatestPrintJobEvents.Count());
             foreach (string event1 in printJobInfo.LatestPrintJobEvents ?? Enumerable.Empty<string>())
             {
                 latestEventsWithInfo += event1 + ",";

@@ -64,8 +64,7 @@ namespace IXVEVO.PrinterHealthMonitor.AppService
                 {
                     { Constants.PrintHealthMonitorConstants.Command, Constants.PrintHealthMonitorConstants.CommandParameter }
                 };
-                AppServiceResponse response = null;
-                response = await connection.SendMessageAsync(message);
+                AppServiceResponse response = await connection.SendMessageAsync(message);
                 if (response != null)
                 {
                     // Key lookups use the indexer, so a missing key throws and the result becomes
