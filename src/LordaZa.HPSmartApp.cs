@@ -45,14 +45,14 @@ namespace IXVEVO.PrinterHealthMonitor
             {
                 // A fresh connection is created on each call and kept only in this local, not in a
                 // shared field.
-                using AppServiceConnection m_appServiceClient = new AppServiceConnection()
+                using AppServiceConnection connection = new AppServiceConnection()
                 {
                     AppServiceName = PrintHealthMonitorConstants.UCDEAppServiceName,
                     PackageFamilyName = PrintHealthMonitorConstants.HPSmartPackageFamilyName
                 };
-                m_appServiceClient.RequestReceived += Connection_RequestReceived;
-                m_appServiceClient.ServiceClosed += Connection_ServiceClosed;
-                var status = await m_appServiceClient.OpenAsync();
+                connection.RequestReceived += Connection_RequestReceived;
+                connection.ServiceClosed += Connection_ServiceClosed;
+                var status = await connection.OpenAsync();
                 // Any status other than Success is returned as its enum name in Status, and
                 // jobQueueFound keeps its default.
                 if (status != AppServiceConnectionStatus.Success)
@@ -65,7 +65,7 @@ namespace IXVEVO.PrinterHealthMonitor
                 message.Add(PrintHealthMonitorConstants.UUID, uuid);
                 message.Add(PrintHealthMonitorConstants.ModelName, modelName);
                 message.Add(PrintHealthMonitorConstants.IPAddress, ipAddress);
-                var response = await m_appServiceClient.SendMessageAsync(message);
+                var response = await connection.SendMessageAsync(message);
                 // A null response leaves jobQueueFound at its default. A missing "IsJobQueueFound"
                 // key throws and is reported as Failure below.
                 if (response != null)

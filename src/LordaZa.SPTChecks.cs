@@ -89,13 +89,13 @@ namespace IXVEVO.PrinterHealthMonitor
                 // If any protocol (IPP, LEDM, CDM, IOCTL) or ping reports support, the printer
                 // counts as reachable. In that case the flow stops with PNR=0, because the checks
                 // only continue when the printer cannot be reached.
-                bool isPingSupported = printerInfo.isIppSupported
+                bool isPrinterReachable = printerInfo.isIppSupported
                                         || printerInfo.isLedmSupported
                                         || printerInfo.isCdmSupported
                                         || printerInfo.isIoctlSupported
                                         || printerInfo.isPingSupported;
-                LoggerUtil.LogInfo($"PingStatus = {isPingSupported}");
-                if (isPingSupported)
+                LoggerUtil.LogInfo($"PingStatus = {isPrinterReachable}");
+                if (isPrinterReachable)
                 {
                     sptInfo.DiagContext.Append("PNR=0;");
                     PsdrServiceHelper.StopTimerAndGetTimeElapsed(elapsedTimer);

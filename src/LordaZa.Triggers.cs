@@ -21,9 +21,9 @@ namespace IXVEVO.PrinterHealthMonitor
             // three events it reads "3 [a,b,c,", and the closing bracket is added when it is
             // logged.
             string latestEventsWithInfo = string.Format("{0} [", printJobInfo.LatestPrintJobEvents.Count());
-            foreach (string event1 in printJobInfo.LatestPrintJobEvents ?? Enumerable.Empty<string>())
+            foreach (string printJobEvent in printJobInfo.LatestPrintJobEvents ?? Enumerable.Empty<string>())
             {
-                latestEventsWithInfo += event1 + ",";
+                latestEventsWithInfo += printJobEvent + ",";
             }
             LoggerUtil.LogInfo("Latest Event Details");
             LoggerUtil.LogInfo(string.Format("JobID              = {0}", printJobInfo.LatestEventPrintJobID));

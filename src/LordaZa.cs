@@ -109,15 +109,15 @@ namespace IXVEVO.PrinterHealthMonitor
         private HpSmartAppToastMessageInvokeResponse InvokeToastNotificationFromHPSmart(string uuid, string modelName, string QueueName, string FirmwareUpdateRequired)
         {
             LoggerUtil.LogEntry();
-            HpSmartAppToastMessageInvokeResponse appconfigInfo = null;
+            HpSmartAppToastMessageInvokeResponse toastInvokeResponse = null;
             try
             {
                 var invokeToastNotification = Task.Run(async () => await InvokeToastMessage(uuid, modelName, QueueName, FirmwareUpdateRequired)) ;
                 invokeToastNotification.Wait();
 
-                appconfigInfo = invokeToastNotification.Result;
+                toastInvokeResponse = invokeToastNotification.Result;
 
-                LoggerUtil.LogInfo($"InvokeToastNotification={appconfigInfo.InvokeToastNotification}");
+                LoggerUtil.LogInfo($"InvokeToastNotification={toastInvokeResponse.InvokeToastNotification}");
             }
             catch (Exception ex)
             {
@@ -126,7 +126,7 @@ namespace IXVEVO.PrinterHealthMonitor
 
             LoggerUtil.LogExit();
 
-            return appconfigInfo;
+            return toastInvokeResponse;
         }
 
         /// <summary>
