@@ -513,9 +513,9 @@ namespace IXVEVO.PrinterHealthMonitor
                 using var searcher = new ManagementObjectSearcher(scope, query);
                 using var results = searcher.Get();
 
-                foreach (var countItem in results)
+                foreach (var computerSystem in results)
                 {
-                    userName = countItem[PrintHealthMonitorConstants.UserPropertyName].ToString();
+                    userName = computerSystem[PrintHealthMonitorConstants.UserPropertyName].ToString();
                     if (userName != "")
                     {
                         break;
